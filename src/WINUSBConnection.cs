@@ -357,10 +357,9 @@ namespace RALMEDEX.DASLib.Connection
                 throw new ArgumentException("WINUSBConnection.EndSend: argument is not a WINUSBRecAsyncResult");
 
             var sendArray = new byte[res.size];
-            // Copies from the start of the caller's buffer, not from res.offset; the offset passed
-            // to BeginSend is kept but never read here. For example, offset 4 and size 10 sends
-            // buffer[0..9].
-            System.Buffer.BlockCopy(res.buffer, 0, sendArray, 0, res.size);
+            // Copies from res.offset of the caller's buffer. For example, offset 4 and size 10
+            // sends buffer[4..13].
+            System.Buffer.BlockCopy(res.buffer, res.offset, sendArray, 0, res.size);
 
             // Devices in hybrid mode take outgoing data over the interrupt pipe and everything
             // else over the bulk pipe. Reads always use the bulk-in pipe either way.
@@ -437,10 +436,9 @@ namespace RALMEDEX.DASLib.Connection
                 }
                 if (wrCompletionStatus)
                 {
-                    // Writes into res.buffer from index 0 and ignores the offset given to
-                    // BeginReceive. cbJustRead is at most res.size, so it fits in the caller's
-                    // buffer.
-                    System.Buffer.BlockCopy(tempBuffer, 0, res.buffer, 0, (int)cbJustRead);
+                    // Writes into res.buffer from the offset given to BeginReceive. cbJustRead is
+                    // at most res.size, so it fits in the caller's buffer.
+                    System.Buffer.BlockCopy(tempBuffer, 0, res.buffer, res.offset, (int)cbJustRead);
                     res.size = (int)cbJustRead;
                     ((ManualResetEvent)res.AsyncWaitHandle).Set();
                     return res.size;
