@@ -448,9 +448,9 @@ namespace RALMEDEX.DASLib.Connection
         public int EndSend(System.IAsyncResult ar)
         {
             UsbRecAsyncResult res = ar as UsbRecAsyncResult;
-            // Writes res.size bytes from index 0 and reports res.size as sent. SerialPort.Write
+            // Writes res.size bytes from res.offset and reports res.size as sent. SerialPort.Write
             // gives no partial count.
-            _comPort.Write(res.buffer, 0, res.size);
+            _comPort.Write(res.buffer, res.offset, res.size);
             ((ManualResetEvent)res.AsyncWaitHandle).Set();
             return res.size;
         }
@@ -494,9 +494,10 @@ namespace RALMEDEX.DASLib.Connection
             // Keep trying until we read something
             do
             {
-                // Reads from index 0 and returns between 1 and res.size bytes. One call can return
-                // only part of a message, so callers must loop to collect a full one.
-                result = _comPort.Read(res.buffer, 0, res.size);
+                // Reads into res.offset and returns between 1 and res.size bytes. One call can
+                // return only part of a message, so callers must loop, advancing the offset, to
+                // collect a full one.
+                result = _comPort.Read(res.buffer, res.offset, res.size);
                 if (result == 0)
                 {
                     // Did not receive anything...
