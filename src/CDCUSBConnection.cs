@@ -391,13 +391,13 @@ namespace RALMEDEX.DASLib.Connection
             _comPort.DataBits = _dataBits;
             _comPort.StopBits = _stopBits;
             _comPort.Parity = _parity;
-            _comPort.PortName = PortName;
 
             try
             {
                 // Open failures, such as a missing or busy port or a null PortName, are swallowed.
                 // The caller learns of them only through Connected staying false. The wait handle
                 // is set either way.
+                _comPort.PortName = PortName;
                 _comPort.Open();
                 _Connected = true;
             }
