@@ -14,6 +14,6 @@ stubs/libwinusbstub.so: stubs/winusb.c
 
 test: all
 	rm -rf $(REGISTRY)
-	MONO_REGISTRY_PATH=$(REGISTRY) LD_PRELOAD=$(CURDIR)/stubs/libmodemlines.so dotnet test tests --no-build
+	MONO_REGISTRY_PATH=$(REGISTRY) LD_PRELOAD=$(CURDIR)/stubs/libmodemlines.so dotnet test tests --no-build --blame-hang-timeout 2min --blame-hang-dump-type none
 
 .PHONY: all test
