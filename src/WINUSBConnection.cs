@@ -209,8 +209,7 @@ namespace RALMEDEX.DASLib.Connection
 
         public IAsyncResult BeginConnect(AsyncCallback cb, object state)
         {
-            // A second connect is refused while a device object exists, even one left from a
-            // failed initialisation.
+            // A second connect is refused while a device object exists.
             if (SLICEDev != null || Connected)
                 throw new NotConnectedException("WINUSBConnection.BeginConnect: already connected");
             if (cb == null)
@@ -305,8 +304,8 @@ namespace RALMEDEX.DASLib.Connection
             else
             {
                 // The error code is read right after InitializeDevice fails, before any other call
-                // can overwrite it. On this path SLICEDev is left in place and the wait handle is
-                // not set.
+                // can overwrite it. As when no handle opens, the device object is released and
+                // the wait handle is set.
                 int lastError = DeviceManagementDeclarations.GetLastError();
                 try
                 {
@@ -317,6 +316,8 @@ namespace RALMEDEX.DASLib.Connection
                 {
                     // ignored
                 }
+                DisposeSliceDev();
+                ((ManualResetEvent)res.AsyncWaitHandle).Set();
                 throw new NotConnectedException("WINUSBConnection.EndConnect: connect failed (" + lastError + ")");
             }
             ((ManualResetEvent)res.AsyncWaitHandle).Set();

@@ -7,13 +7,15 @@
  *
  * The device has one interface, alternate setting 0, with bulk IN 0x81 and bulk OUT
  * 0x02. With WINUSB_STUB_INTERRUPT_OUT set in the environment it also has interrupt
- * OUT 0x03, which puts the library in its hybrid bulk/interrupt mode.
+ * OUT 0x03, which puts the library in its hybrid bulk/interrupt mode. A path that opens
+ * but is not a FIFO is no WinUSB device: WinUsb_Initialize refuses it.
  */
 #include <errno.h>
 #include <fcntl.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <unistd.h>
+#include <sys/stat.h>
 
 enum { PIPE_BULK = 2, PIPE_INTERRUPT = 3 };    /* WinUsbDevice.USBD_PIPE_TYPE */
 
@@ -63,6 +65,13 @@ int GetLastError(void)
 
 int WinUsb_Initialize(intptr_t device, intptr_t *interface_handle)
 {
+    struct stat st;
+    if (fstat((int)device, &st) != 0)
+        return 0;
+    if (!S_ISFIFO(st.st_mode)) {
+        errno = ENODEV;
+        return 0;
+    }
     int fd = dup((int)device);
     if (fd < 0)
         return 0;

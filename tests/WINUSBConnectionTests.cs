@@ -102,15 +102,22 @@ namespace RALMEDEX.DASLib.Tests
             }
         }
 
-        [Fact]
-        public void MissingDeviceFailsAndAllowsAnotherConnect()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void FailedConnectAllowsAnotherConnect(bool pathExists)
         {
             using (var connection = new WINUSBConnection())
             {
-                connection.Create(Path.Combine(_dir, "missing"));
+                // A missing path fails in GetDeviceHandle, a plain file in InitializeDevice.
+                string path = Path.Combine(_dir, "not-a-device");
+                if (pathExists)
+                    File.WriteAllText(path, "");
+                connection.Create(path);
                 var ar = connection.BeginConnect(Nothing, null);
                 Assert.Throws<NotConnectedException>(() => connection.EndConnect(ar));
                 Assert.False(connection.Connected);
+                Assert.True(ar.AsyncWaitHandle.WaitOne(0));
 
                 connection.Create(MakeFifo());
                 Connect(connection);
