@@ -164,9 +164,8 @@ namespace RALMEDEX.DASLib.Connection
 
         private void DisposeSliceDev()
         {
-            // The wait result is not checked. After one second the release is attempted even if
-            // the mutex was never acquired, and in that case ReleaseMutex throws outside the try.
-            _usbConnectionMutex.WaitOne(1000);
+            // After one second the device is released even if the mutex was not acquired.
+            bool ownsMutex = _usbConnectionMutex.WaitOne(1000);
             try
             {
                 if (SLICEDev != null)
@@ -181,9 +180,10 @@ namespace RALMEDEX.DASLib.Connection
             }
             finally
             {
-                // The mutex is released on every path through the try, including when Dispose
-                // itself throws.
-                _usbConnectionMutex.ReleaseMutex();
+                // When acquired, the mutex is released on every path through the try, including
+                // when Dispose itself throws.
+                if (ownsMutex)
+                    _usbConnectionMutex.ReleaseMutex();
             }
         }
 
