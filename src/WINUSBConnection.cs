@@ -452,9 +452,9 @@ namespace RALMEDEX.DASLib.Connection
             }
             catch (Exception ex)
             {
-                // An exception also ends in a 0 return and Connected=false, but the wait handle is
-                // not set on this path.
+                // An exception also ends in a 0 return and Connected=false, and sets the wait handle.
                 Connected = false;
+                ((ManualResetEvent)res.AsyncWaitHandle).Set();
                 APILogger.LogString("WINUSBConnection.EndReceive: Exception caught");
                 APILogger.LogException(ex);
                 return 0;
