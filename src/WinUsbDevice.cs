@@ -343,8 +343,9 @@ namespace RALMEDEX.DASLib.Connection
                         APILogger.Log("GetDeviceHandle(", devicePathName, ") - error - " + e.Message);
                     }
                     catch { };
-                    // On failure the invalid handle stays in myDevInfo. CloseDeviceHandle skips it
-                    // because IsInvalid is true.
+                    // The invalid handle is closed and cleared, so the device can be opened again.
+                    myDevInfo.deviceHandle.Dispose();
+                    myDevInfo.deviceHandle = null;
                     return false;
                 }
             }
