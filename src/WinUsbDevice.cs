@@ -286,11 +286,9 @@ namespace RALMEDEX.DASLib.Connection
                 // 0x41 is host-to-device, vendor type, interface recipient, with request 1.
                 SetupPacket.RequestType = 0x41;
                 SetupPacket.Request = 1;
-                ushort tmp = System.Convert.ToUInt16(0);
-                SetupPacket.Index = tmp;
+                SetupPacket.Index = 0;
                 SetupPacket.Length = System.Convert.ToUInt16(dataStage.Length);
-                ushort tmpValue = System.Convert.ToUInt16(0);
-                SetupPacket.Value = tmpValue;
+                SetupPacket.Value = 0;
                 bool success;
                 uint LengthTransferred = 0;
                 success = WinUsbDevice.WinUsb_ControlTransfer(myDevInfo.winUsbHandle, SetupPacket, dataStage, System.Convert.ToUInt16(dataStage.Length), ref LengthTransferred, System.IntPtr.Zero);
@@ -390,7 +388,7 @@ namespace RALMEDEX.DASLib.Connection
                 if (result)
                 {
                     // no delay on reads or writes
-                    uint NO_REST_TIME = System.Convert.ToUInt32(0);
+                    uint NO_REST_TIME = 0;
 
                     // With bNumEndpoints of 0 the loop does not run and no pipe is recorded.
                     for (int i = 0; i <= ifaceDescriptor.bNumEndpoints - 1; i++)
@@ -464,7 +462,6 @@ namespace RALMEDEX.DASLib.Connection
 
         internal bool QueryDeviceSpeed()
         {
-            const uint DEVICE_SPEED = 1;
             // buflen says one byte is available. The byte returned is a USB_DEVICE_SPEED value,
             // such as 3 for high speed, and is stored raw in devicespeed.
             uint buflen = DEVICE_SPEED;
@@ -474,7 +471,7 @@ namespace RALMEDEX.DASLib.Connection
 
             if (result)
             {
-                myDevInfo.devicespeed = System.Convert.ToUInt32(buf[0]);
+                myDevInfo.devicespeed = buf[0];
             }
             return result;
         }
@@ -542,7 +539,7 @@ namespace RALMEDEX.DASLib.Connection
         internal bool SendViaBulkTransfer(ref byte[] buffer, uint bytesToWrite)
         {
             // Empty variable
-            uint bytesWritten = System.Convert.ToUInt32(0);
+            uint bytesWritten = 0;
 
             try
             {
@@ -572,7 +569,7 @@ namespace RALMEDEX.DASLib.Connection
         internal bool SendViaInterruptTransfer(ref byte[] buffer, uint bytesToWrite)
         {
             // Empty variable
-            uint bytesWritten = System.Convert.ToUInt32(0);
+            uint bytesWritten = 0;
 
             try
             {
@@ -600,7 +597,7 @@ namespace RALMEDEX.DASLib.Connection
             try
             {
                 // ValueLength 1 matches the byte policies.
-                return WinUsbDevice.WinUsb_SetPipePolicy(myDevInfo.winUsbHandle, pipeId, policyType, System.Convert.ToUInt32(1), ref value);
+                return WinUsbDevice.WinUsb_SetPipePolicy(myDevInfo.winUsbHandle, pipeId, policyType, 1, ref value);
             }
             catch (System.Exception)
             {
@@ -613,7 +610,7 @@ namespace RALMEDEX.DASLib.Connection
             try
             {
                 // ValueLength 4 matches the uint policies.
-                return WinUsbDevice.WinUsb_SetPipePolicy1(myDevInfo.winUsbHandle, pipeId, policyType, System.Convert.ToUInt32(4), ref value);
+                return WinUsbDevice.WinUsb_SetPipePolicy1(myDevInfo.winUsbHandle, pipeId, policyType, 4, ref value);
             }
             catch (System.Exception)
             {
