@@ -291,15 +291,6 @@ namespace RALMEDEX.DASLib.Connection
             if (SLICEDev.InitializeDevice())
             {
                 Connected = true;
-                try
-                {
-                    byte[] buf = new byte[100];
-                    
-                }
-                catch (Exception)
-                {
-                    // ignored
-                }
             }
             else
             {
@@ -430,7 +421,7 @@ namespace RALMEDEX.DASLib.Connection
                 // ms per empty read, with no timeout.
                 while (wrCompletionStatus && cbJustRead == 0)
                 {
-                    SLICEDev.ReadViaBulkTransfer(Convert.ToByte(SLICEDev.myDevInfo.bulkInPipe), (uint)res.size,
+                    SLICEDev.ReadViaBulkTransfer(SLICEDev.myDevInfo.bulkInPipe, (uint)res.size,
                        ref tempBuffer, ref cbJustRead, ref wrCompletionStatus);
                     if (cbJustRead == 0)
                         Thread.Sleep(1);
