@@ -236,8 +236,7 @@ namespace RALMEDEX.DASLib.Connection
                 {
                     // "Device Parameters\PortName" holds the COM port name Windows assigned to
                     // this instance.
-                    string val = (string)ReadOurNameRegistryKey().OpenSubKey(key).OpenSubKey("Device Parameters").GetValue("PortName");
-                    PortName = val;
+                    PortName = (string)ReadOurNameRegistryKey().OpenSubKey(key).OpenSubKey("Device Parameters").GetValue("PortName");
                     break;
                 }
             }

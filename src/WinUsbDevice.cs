@@ -250,7 +250,6 @@ namespace RALMEDEX.DASLib.Connection
                 // 0xC1 is device-to-host, vendor type, interface recipient. Value and index are 0.
                 const byte CONTROL_READ_REQUEST_TYPE = 0xC1;
                 const byte CONTROL_READ_REQUEST = 0x02;
-                const uint WINUSB_SETUP_PACKET_SIZE = 8;
 
                 WinUsbDevice.WINUSB_SETUP_PACKET SetupPacket;
                 SetupPacket.RequestType = CONTROL_READ_REQUEST_TYPE;
